@@ -26,7 +26,8 @@ namespace DalmeBex
             {
                 inddone.ReadXml(args[1] + "inddone.xml");
             }
-            else
+            // A list saved with no row holds no table, so it gets the table a new list gets.
+            if (inddone.Tables.Count == 0)
             {
                 DataTable mytable = new DataTable();
                 // A new list gets a single column, and only column 0 is read later.

@@ -92,7 +92,7 @@ namespace DalmeBex.Tests
         }
 
         [Fact]
-        public void FilesUpTo2012OrUndatedAreLoggedOutOfRangeOnly()
+        public void FilesUpTo2012OrUndatedAreLoggedOutOfRangeOnlyAndLaterRunsStillArchive()
         {
             Pair("old", "31.12.2012");
             Pair("undated", null);
@@ -103,6 +103,12 @@ namespace DalmeBex.Tests
             Assert.Contains(log, l => l.EndsWith(";old.ind;31_12_2012;2012;;;out of range"));
             Assert.Contains(log, l => l.EndsWith(";undated.ind;;0;;;out of range"));
             Assert.DoesNotContain("old.ind", Recorded());
+
+            Pair("new", "02.03.2015");
+            Run();
+
+            Assert.Equal(new[] { "02_03_2015_new.ind.zip", "02_03_2015_new.out.zip" }, Zips());
+            Assert.Contains("<indfile>new.ind</indfile>", Recorded());
         }
 
         [Fact]
