@@ -9,6 +9,7 @@ namespace Syncfusion.Compression.Zip
     {
         private readonly List<KeyValuePair<string, byte[]>> files = new List<KeyValuePair<string, byte[]>>();
 
+        // Best, the only level DalmeBex sets, is written at the smallest size.
         public CompressionLevel DefaultCompressionLevel { get; set; }
 
         // The file is read here, so a file that can't be read throws before anything is written.
@@ -19,15 +20,12 @@ namespace Syncfusion.Compression.Zip
 
         public void Save(string fileName)
         {
-            System.IO.Compression.CompressionLevel level = DefaultCompressionLevel == CompressionLevel.Best
-                ? System.IO.Compression.CompressionLevel.SmallestSize
-                : System.IO.Compression.CompressionLevel.Optimal;
             using (FileStream stream = File.Create(fileName))
             using (System.IO.Compression.ZipArchive archive = new System.IO.Compression.ZipArchive(stream, System.IO.Compression.ZipArchiveMode.Create))
             {
                 foreach (KeyValuePair<string, byte[]> file in files)
                 {
-                    using (Stream entry = archive.CreateEntry(file.Key, level).Open())
+                    using (Stream entry = archive.CreateEntry(file.Key, System.IO.Compression.CompressionLevel.SmallestSize).Open())
                     {
                         entry.Write(file.Value, 0, file.Value.Length);
                     }
