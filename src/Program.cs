@@ -56,11 +56,11 @@ namespace DalmeBex
                                 // marker, and only its first dd.mm.yyyy-shaped match is used.
                                 eingabe = sr.ReadLine();
                                 Regex datformat = new Regex(@"\d{2}.\d{2}.\d{4}");
-                                Match datmatch = datformat.Match(eingabe);
+                                Match datmatch = datformat.Match(eingabe ?? "");
                                 Datum = datmatch.ToString();
                                 // The year is taken from the last four characters of the match.
-                                // For example, 01.02.2013 gives 2013.
-                                jahr = Convert.ToInt32(Datum.Substring(Datum.Length - 4));
+                                // For example, 01.02.2013 gives 2013; no match leaves year 0.
+                                jahr = datmatch.Success ? Convert.ToInt32(Datum.Substring(Datum.Length - 4)) : 0;
                                 // The underscored date, for example 01_02_2013, becomes the prefix
                                 // of both zip names.
                                 Datum = Datum.Replace(".", "_");
@@ -91,6 +91,7 @@ namespace DalmeBex
                     string zip1file = args[1] + Datum + "_" + Path.GetFileName(indfile) + ".zip";
                     string outfile = indfile.Replace(".ind", ".out");
                     string zip2file = args[1] + Datum + "_" + Path.GetFileName(outfile) + ".zip";
+                    bool zipped = false;
                     if ((File.Exists(indfile)) && (File.Exists(outfile)))
                     {
                         if (File.Exists(zip1file))
@@ -105,24 +106,33 @@ namespace DalmeBex
                         // The index zip and the data zip are written independently, so a failure
                         // of one does not stop the other.
                         resultzip = CompressFile(indfile, zip1file);
+                        zipped = (resultzip == "");
                         if (resultzip != "")
                         {
                             writelog.WriteLine(DateTime.Now.ToString("dd.MM.yyyy hh:mm:ss") + ";" + datum2 + ";" + Datum + ";" + jahr.ToString() + ";" + Path.GetFileName(zip1file) + ";" + Path.GetFileName(zip2file) + ";Error ZIP");
                         }
                         resultzip = CompressFile(outfile, zip2file);
+                        zipped = zipped && (resultzip == "");
                         if (resultzip != "")
                         {
                             writelog.WriteLine(DateTime.Now.ToString("dd.MM.yyyy hh:mm:ss") + ";" + datum2 + ";" + Datum + ";" + jahr.ToString() + ";" + Path.GetFileName(zip1file) + ";" + Path.GetFileName(zip2file) + ";Error ZIP");
                         }
                     }                    
-                    // The "done" line and the XML record are written for every new file after
-                    // 2012, whether or not both zips succeeded.
-                    writelog.WriteLine(DateTime.Now.ToString("dd.MM.yyyy hh:mm:ss") + ";" + datum2 + ";" + Datum + ";" + jahr.ToString() + ";" + Path.GetFileName(zip1file) + ";" + Path.GetFileName(zip2file) + ";done");
-                    DataRow row = inddone.Tables[0].NewRow();
-                    row[0] = datum2;
-                    
-                    
-                    inddone.Tables[0].Rows.Add(row);
+                    else
+                    {
+                        writelog.WriteLine(DateTime.Now.ToString("dd.MM.yyyy hh:mm:ss") + ";" + datum2 + ";" + Datum + ";" + jahr.ToString() + ";" + Path.GetFileName(zip1file) + ";" + Path.GetFileName(zip2file) + ";Error ZIP");
+                    }
+                    // The "done" line and the XML record are written only when both zips were
+                    // made, so a file whose zip failed or whose data file is missing is tried again.
+                    if (zipped)
+                    {
+                        writelog.WriteLine(DateTime.Now.ToString("dd.MM.yyyy hh:mm:ss") + ";" + datum2 + ";" + Datum + ";" + jahr.ToString() + ";" + Path.GetFileName(zip1file) + ";" + Path.GetFileName(zip2file) + ";done");
+                        DataRow row = inddone.Tables[0].NewRow();
+                        row[0] = datum2;
+                        
+                        
+                        inddone.Tables[0].Rows.Add(row);
+                    }
                 }
                 else
                 {

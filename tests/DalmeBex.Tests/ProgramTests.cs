@@ -96,12 +96,16 @@ namespace DalmeBex.Tests
         {
             Pair("old", "31.12.2012");
             Pair("undated", null);
+            Pair("blank", "");
+            File.WriteAllText(Path.Combine(source, "last.ind"), "GROUP_FIELD_NAME:ARCHIVDATE\n");
 
             string[] log = Run();
 
             Assert.Empty(Zips());
             Assert.Contains(log, l => l.EndsWith(";old.ind;31_12_2012;2012;;;out of range"));
             Assert.Contains(log, l => l.EndsWith(";undated.ind;;0;;;out of range"));
+            Assert.Contains(log, l => l.EndsWith(";blank.ind;;0;;;out of range"));
+            Assert.Contains(log, l => l.EndsWith(";last.ind;;0;;;out of range"));
             Assert.DoesNotContain("old.ind", Recorded());
 
             Pair("new", "02.03.2015");
@@ -128,19 +132,27 @@ namespace DalmeBex.Tests
         }
 
         [Fact]
-        public void FailedOrMissingZipIsStillLoggedDoneAndRecorded()
+        public void FailedOrMissingZipIsLoggedAsErrorAndTriedAgainNextRun()
         {
             Pair("a", "01.02.2013");
-            Pair("lonely", "05.05.2015", false);
+            string lonely = Pair("lonely", "05.05.2015", false);
             Directory.CreateDirectory(Path.Combine(target, "01_02_2013_a.out.zip"));
 
             string[] log = Run();
 
             Assert.Equal(new[] { "01_02_2013_a.ind.zip" }, Zips());
-            int error = Array.FindIndex(log, l => l.EndsWith(";a.ind;01_02_2013;2013;01_02_2013_a.ind.zip;01_02_2013_a.out.zip;Error ZIP"));
-            Assert.True(error > 0);
-            Assert.EndsWith(";a.ind;01_02_2013;2013;01_02_2013_a.ind.zip;01_02_2013_a.out.zip;done", log[error + 1]);
-            Assert.Contains(log, l => l.EndsWith(";lonely.ind;05_05_2015;2015;05_05_2015_lonely.ind.zip;05_05_2015_lonely.out.zip;done"));
+            Assert.Contains(log, l => l.EndsWith(";a.ind;01_02_2013;2013;01_02_2013_a.ind.zip;01_02_2013_a.out.zip;Error ZIP"));
+            Assert.Contains(log, l => l.EndsWith(";lonely.ind;05_05_2015;2015;05_05_2015_lonely.ind.zip;05_05_2015_lonely.out.zip;Error ZIP"));
+            Assert.DoesNotContain(log, l => l.EndsWith(";done"));
+            Assert.DoesNotContain("a.ind", Recorded());
+            Assert.DoesNotContain("lonely.ind", Recorded());
+
+            Directory.Delete(Path.Combine(target, "01_02_2013_a.out.zip"));
+            File.WriteAllText(Path.ChangeExtension(lonely, ".out"), "data of lonely");
+            Run();
+
+            Assert.Equal("data of a", Zipped("01_02_2013_a.out.zip"));
+            Assert.Equal("data of lonely", Zipped("05_05_2015_lonely.out.zip"));
             Assert.Contains("<indfile>a.ind</indfile>", Recorded());
             Assert.Contains("<indfile>lonely.ind</indfile>", Recorded());
         }
