@@ -19,9 +19,8 @@ namespace DalmeBex
                 return;
             }
             // args[1] is joined to file names without a separator, so it must end with a path
-            // separator. The 12-hour "hh" format makes morning and evening runs produce the same
-            // kind of stamp.
-            logfile = args[1] + DateTime.Now.ToString("yyyyMMddhhmmss") + "_protokoll.log";
+            // separator.
+            logfile = args[1] + DateTime.Now.ToString("yyyyMMddHHmmss") + "_protokoll.log";
             if (File.Exists(args[1] + "inddone.xml"))
             {
                 inddone.ReadXml(args[1] + "inddone.xml");
@@ -89,7 +88,7 @@ namespace DalmeBex
                     string indfile = file;
 
                     string zip1file = args[1] + Datum + "_" + Path.GetFileName(indfile) + ".zip";
-                    string outfile = indfile.Replace(".ind", ".out");
+                    string outfile = Path.ChangeExtension(indfile, ".out");
                     string zip2file = args[1] + Datum + "_" + Path.GetFileName(outfile) + ".zip";
                     bool zipped = false;
                     if ((File.Exists(indfile)) && (File.Exists(outfile)))
@@ -109,24 +108,24 @@ namespace DalmeBex
                         zipped = (resultzip == "");
                         if (resultzip != "")
                         {
-                            writelog.WriteLine(DateTime.Now.ToString("dd.MM.yyyy hh:mm:ss") + ";" + datum2 + ";" + Datum + ";" + jahr.ToString() + ";" + Path.GetFileName(zip1file) + ";" + Path.GetFileName(zip2file) + ";Error ZIP");
+                            writelog.WriteLine(DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss") + ";" + datum2 + ";" + Datum + ";" + jahr.ToString() + ";" + Path.GetFileName(zip1file) + ";" + Path.GetFileName(zip2file) + ";Error ZIP");
                         }
                         resultzip = CompressFile(outfile, zip2file);
                         zipped = zipped && (resultzip == "");
                         if (resultzip != "")
                         {
-                            writelog.WriteLine(DateTime.Now.ToString("dd.MM.yyyy hh:mm:ss") + ";" + datum2 + ";" + Datum + ";" + jahr.ToString() + ";" + Path.GetFileName(zip1file) + ";" + Path.GetFileName(zip2file) + ";Error ZIP");
+                            writelog.WriteLine(DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss") + ";" + datum2 + ";" + Datum + ";" + jahr.ToString() + ";" + Path.GetFileName(zip1file) + ";" + Path.GetFileName(zip2file) + ";Error ZIP");
                         }
                     }                    
                     else
                     {
-                        writelog.WriteLine(DateTime.Now.ToString("dd.MM.yyyy hh:mm:ss") + ";" + datum2 + ";" + Datum + ";" + jahr.ToString() + ";" + Path.GetFileName(zip1file) + ";" + Path.GetFileName(zip2file) + ";Error ZIP");
+                        writelog.WriteLine(DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss") + ";" + datum2 + ";" + Datum + ";" + jahr.ToString() + ";" + Path.GetFileName(zip1file) + ";" + Path.GetFileName(zip2file) + ";Error ZIP");
                     }
                     // The "done" line and the XML record are written only when both zips were
                     // made, so a file whose zip failed or whose data file is missing is tried again.
                     if (zipped)
                     {
-                        writelog.WriteLine(DateTime.Now.ToString("dd.MM.yyyy hh:mm:ss") + ";" + datum2 + ";" + Datum + ";" + jahr.ToString() + ";" + Path.GetFileName(zip1file) + ";" + Path.GetFileName(zip2file) + ";done");
+                        writelog.WriteLine(DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss") + ";" + datum2 + ";" + Datum + ";" + jahr.ToString() + ";" + Path.GetFileName(zip1file) + ";" + Path.GetFileName(zip2file) + ";done");
                         DataRow row = inddone.Tables[0].NewRow();
                         row[0] = datum2;
                         
@@ -140,7 +139,7 @@ namespace DalmeBex
                     // 2012 or earlier, or with no date found, are logged as out of range.
                     if (gefunden == false)
                     {
-                        writelog.WriteLine(DateTime.Now.ToString("dd.MM.yyyy hh:mm:ss") + ";" + datum2 + ";" + Datum + ";" + jahr.ToString() + ";;;out of range");
+                        writelog.WriteLine(DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss") + ";" + datum2 + ";" + Datum + ";" + jahr.ToString() + ";;;out of range");
                     }
                 }
             }
