@@ -13,7 +13,7 @@ namespace DalmeBex
         static void Main(string[] args)
         {
             DataSet inddone = new DataSet();
-            string logfile = ""; string Datum = ""; string eingabe = "";  string datum2 = ""; int jahr = 0;
+            string logfile = ""; string Datum = ""; string eingabe = "";  string dateiname = ""; int jahr = 0;
             if (args.Count() < 2)
             {
                 return;
@@ -79,12 +79,11 @@ namespace DalmeBex
                         gefunden = true;
                     }
                 }
-                datum2 = "";
-                datum2 =  Path.GetFileName(file);
+                dateiname = "";
+                dateiname =  Path.GetFileName(file);
                 if ((jahr > 2012) && (gefunden == false))
                 {
                     
-                    datum2 = Path.GetFileName(file);
                     string indfile = file;
 
                     string zip1file = args[1] + Datum + "_" + Path.GetFileName(indfile) + ".zip";
@@ -108,26 +107,26 @@ namespace DalmeBex
                         zipped = (resultzip == "");
                         if (resultzip != "")
                         {
-                            writelog.WriteLine(DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss") + ";" + datum2 + ";" + Datum + ";" + jahr.ToString() + ";" + Path.GetFileName(zip1file) + ";" + Path.GetFileName(zip2file) + ";Error ZIP");
+                            writelog.WriteLine(DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss") + ";" + dateiname + ";" + Datum + ";" + jahr.ToString() + ";" + Path.GetFileName(zip1file) + ";" + Path.GetFileName(zip2file) + ";Error ZIP");
                         }
                         resultzip = CompressFile(outfile, zip2file);
                         zipped = zipped && (resultzip == "");
                         if (resultzip != "")
                         {
-                            writelog.WriteLine(DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss") + ";" + datum2 + ";" + Datum + ";" + jahr.ToString() + ";" + Path.GetFileName(zip1file) + ";" + Path.GetFileName(zip2file) + ";Error ZIP");
+                            writelog.WriteLine(DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss") + ";" + dateiname + ";" + Datum + ";" + jahr.ToString() + ";" + Path.GetFileName(zip1file) + ";" + Path.GetFileName(zip2file) + ";Error ZIP");
                         }
                     }                    
                     else
                     {
-                        writelog.WriteLine(DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss") + ";" + datum2 + ";" + Datum + ";" + jahr.ToString() + ";" + Path.GetFileName(zip1file) + ";" + Path.GetFileName(zip2file) + ";Error ZIP");
+                        writelog.WriteLine(DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss") + ";" + dateiname + ";" + Datum + ";" + jahr.ToString() + ";" + Path.GetFileName(zip1file) + ";" + Path.GetFileName(zip2file) + ";Error ZIP");
                     }
                     // The "done" line and the XML record are written only when both zips were
                     // made, so a file whose zip failed or whose data file is missing is tried again.
                     if (zipped)
                     {
-                        writelog.WriteLine(DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss") + ";" + datum2 + ";" + Datum + ";" + jahr.ToString() + ";" + Path.GetFileName(zip1file) + ";" + Path.GetFileName(zip2file) + ";done");
+                        writelog.WriteLine(DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss") + ";" + dateiname + ";" + Datum + ";" + jahr.ToString() + ";" + Path.GetFileName(zip1file) + ";" + Path.GetFileName(zip2file) + ";done");
                         DataRow row = inddone.Tables[0].NewRow();
-                        row[0] = datum2;
+                        row[0] = dateiname;
                         
                         
                         inddone.Tables[0].Rows.Add(row);
@@ -139,7 +138,7 @@ namespace DalmeBex
                     // 2012 or earlier, or with no date found, are logged as out of range.
                     if (gefunden == false)
                     {
-                        writelog.WriteLine(DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss") + ";" + datum2 + ";" + Datum + ";" + jahr.ToString() + ";;;out of range");
+                        writelog.WriteLine(DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss") + ";" + dateiname + ";" + Datum + ";" + jahr.ToString() + ";;;out of range");
                     }
                 }
             }
