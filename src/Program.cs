@@ -149,17 +149,17 @@ namespace DalmeBex
         }
         static string newfilename(string path, string datum, string filename)
         {
-            string zip1file = "";
+            string zipfile = "";
             int i = 0;
-            zip1file = path + datum + "_" + filename + ".zip";
+            zipfile = path + datum + "_" + filename + ".zip";
             // Counters start at 0 and grow until a free name exists. If 01_02_2013_a.ind.zip
             // exists, the result is 01_02_2013_0_a.ind.zip, then 01_02_2013_1_a.ind.zip.
-            while (File.Exists(zip1file))
+            while (File.Exists(zipfile))
             {
-                zip1file = path + datum + "_" + i.ToString() + "_" + filename + ".zip";
+                zipfile = path + datum + "_" + i.ToString() + "_" + filename + ".zip";
                 i++;
             }
-            return zip1file;
+            return zipfile;
 
         }
         /// <summary>
