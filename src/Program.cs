@@ -43,31 +43,28 @@ namespace DalmeBex
                 Console.WriteLine(file);
                 Datum = ""; jahr = 0;
                 bool stop = false;
-                if (!stop)
+                using (StreamReader sr = new StreamReader(file))
                 {
-                    using (StreamReader sr = new StreamReader(file))
+                    while ((eingabe = sr.ReadLine()) != null && !stop)
                     {
-                        while ((eingabe = sr.ReadLine()) != null && !stop)
+                        if (eingabe.ToUpper() == "GROUP_FIELD_NAME:ARCHIVDATE")
                         {
-                            if (eingabe.ToUpper() == "GROUP_FIELD_NAME:ARCHIVDATE")
-                            {
-                                // The archive date is read from the line after the field-name
-                                // marker, and only its first dd.mm.yyyy-shaped match is used.
-                                eingabe = sr.ReadLine();
-                                Regex datformat = new Regex(@"\d{2}.\d{2}.\d{4}");
-                                Match datmatch = datformat.Match(eingabe ?? "");
-                                Datum = datmatch.ToString();
-                                // The year is taken from the last four characters of the match.
-                                // For example, 01.02.2013 gives 2013; no match leaves year 0.
-                                jahr = datmatch.Success ? Convert.ToInt32(Datum.Substring(Datum.Length - 4)) : 0;
-                                // The underscored date, for example 01_02_2013, becomes the prefix
-                                // of both zip names.
-                                Datum = Datum.Replace(".", "_");
-                                stop = true;
-                            }
+                            // The archive date is read from the line after the field-name
+                            // marker, and only its first dd.mm.yyyy-shaped match is used.
+                            eingabe = sr.ReadLine();
+                            Regex datformat = new Regex(@"\d{2}.\d{2}.\d{4}");
+                            Match datmatch = datformat.Match(eingabe ?? "");
+                            Datum = datmatch.ToString();
+                            // The year is taken from the last four characters of the match.
+                            // For example, 01.02.2013 gives 2013; no match leaves year 0.
+                            jahr = datmatch.Success ? Convert.ToInt32(Datum.Substring(Datum.Length - 4)) : 0;
+                            // The underscored date, for example 01_02_2013, becomes the prefix
+                            // of both zip names.
+                            Datum = Datum.Replace(".", "_");
+                            stop = true;
                         }
-                        sr.Close();
                     }
+                    sr.Close();
                 }
                 bool gefunden = false;
                 // Matching is by file name only, so equally named .ind files in different
@@ -175,7 +172,6 @@ namespace DalmeBex
                 zipArchive.AddFile(sourceFileName);
                 zipArchive.Save(destfilename);
 
-                zipArchive = null;
                 return ("");
             }
             catch (Exception ex)
